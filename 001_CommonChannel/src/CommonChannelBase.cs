@@ -52,7 +52,7 @@ public abstract class CommonChannelBase : ICommonChannel, IAsyncDisposable
     /// <summary>
     /// Receives data from the channel
     /// </summary>
-	public abstract ValueTask<(int, ChannelResult)> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken);
+	public abstract ValueTask<(int BytesReceived, ChannelResult Result)> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken);
     
     /// <summary>
     /// Checks if the channel is connected

@@ -14,6 +14,7 @@ public interface IChannelLogger
 
 public enum LogLevel
 {
+    Trace,
     Debug,
     Information,
     Warning,
@@ -61,7 +62,7 @@ public interface ICommonChannel
     /// </summary>
     /// <param name="buffer">Buffer to store received data</param>
     /// <param name="cancellationToken">Token to cancel the operation</param>
-	ValueTask<(int, ChannelResult)> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken = default);
+	ValueTask<(int BytesReceived, ChannelResult Result)> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken = default);
     
     /// <summary>
     /// Checks if the channel is connected
@@ -84,4 +85,7 @@ public enum ChannelResult
 	FrameError,
 	Abort,
 	Disconnect,
+	ERR_STATE_MAC,
+	RemoteDisconnected,
+	SendError,
 }

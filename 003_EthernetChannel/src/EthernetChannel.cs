@@ -96,7 +96,7 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
             await _tcpClient.ConnectAsync(_connectionSettings!.Host, _connectionSettings!.Port, cancellationToken);
             _networkStream = _tcpClient.GetStream();
             
-            await _logger.LogAsync(LogLevel.Info, $"TCP channel {ChannelId} connected successfully", null, cancellationToken);
+            await _logger.LogAsync(LogLevel.Information, $"TCP channel {ChannelId} connected successfully", null, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -106,7 +106,7 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
             throw new CommonChannelException();
         }
 
-        return ChannelResult.SUCCESS;
+        return ChannelResult.Success;
     }
 
     /// <summary>
@@ -126,7 +126,7 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
             _networkStream?.Close();
             _tcpClient.Close();
             
-            await _logger.LogAsync(LogLevel.Info, $"TCP channel {ChannelId} closed successfully", null, cancellationToken);
+            await _logger.LogAsync(LogLevel.Information, $"TCP channel {ChannelId} closed successfully", null, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -134,7 +134,7 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
             throw new CommonChannelException();
         }
 
-        return ChannelResult.SUCCESS;
+        return ChannelResult.Success;
     }
 
     /// <summary>
@@ -179,7 +179,7 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
         try
         {
             // When the remote side has shut down its half of the connection, the read returns
-            // zero. In that case no bytes go to the interceptor, yet the result is still SUCCESS,
+            // zero. In that case no bytes go to the interceptor, yet the result is still Success,
             // so the caller has to treat 0 as end of stream.
             int bytesRead = await _networkStream!.ReadAsync(buffer, cancellationToken);
             
@@ -189,7 +189,7 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
             }
             
             await _logger.LogAsync(LogLevel.Debug, $"Received {bytesRead} bytes on TCP channel {ChannelId}", null, cancellationToken);
-            return (bytesRead, ChannelResult.SUCCESS);
+            return (bytesRead, ChannelResult.Success);
         }
         catch (Exception ex)
         {

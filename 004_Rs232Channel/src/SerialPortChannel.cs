@@ -106,7 +106,7 @@ public class SerialPortChannel : CommonChannelBase
             }
 
             await _logger.LogAsync(
-                LogLevel.Info,
+                LogLevel.Information,
                 $"Opening serial port channel {ChannelId} on {_serialPort.PortName}",
                 cancellationToken: cancellationToken
             );
@@ -141,7 +141,7 @@ public class SerialPortChannel : CommonChannelBase
             }
 
             await _logger.LogAsync(
-                LogLevel.Info,
+                LogLevel.Information,
                 $"Serial port channel {ChannelId} opened successfully on {_serialPort.PortName}",
                 cancellationToken: cancellationToken
             );
@@ -187,13 +187,13 @@ public class SerialPortChannel : CommonChannelBase
             }
 
             await _logger.LogAsync(
-                LogLevel.Info,
+                LogLevel.Information,
                 $"Closing serial port channel {ChannelId}",
                 cancellationToken: cancellationToken
             );
             await Task.Run(() => _serialPort.Close(), cancellationToken);
             await _logger.LogAsync(
-                LogLevel.Info,
+                LogLevel.Information,
                 $"Serial port channel {ChannelId} closed successfully",
                 cancellationToken: cancellationToken
             );
