@@ -81,8 +81,8 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
     /// </summary>
     public async ValueTask<ChannelResult> OpenAsync(CancellationToken cancellationToken = default)
     {
-        // Initialize must run before this call: with no settings the Host lookup below fails, and
-        // that fault is caught and rethrown as CommonChannelException.
+        // Initialize must run before this call: with no settings the Initialize call below fails,
+        // and that fault is caught and rethrown as CommonChannelException.
         if (_tcpClient!.Connected)
         {
             await _logger.LogAsync(LogLevel.Warning, $"TCP channel {ChannelId} is already connected", null, cancellationToken);
@@ -93,6 +93,11 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
 
         try
         {
+            // A TcpClient connects only once, so each open takes a fresh one with the settings put
+            // on it again; a closed or dropped connection can then be opened anew.
+            _tcpClient.Dispose();
+            _tcpClient = new TcpClient();
+            Initialize(_connectionSettings!);
             await _tcpClient.ConnectAsync(_connectionSettings!.Host, _connectionSettings!.Port, cancellationToken);
             _networkStream = _tcpClient.GetStream();
             
@@ -121,8 +126,8 @@ public class GalreriaEthernetChannel : ICommonChannel, IAsyncDisposable
 
         try
         {
-            // The stream is closed before the client. Both stay referenced, so a later OpenAsync
-            // reuses a TcpClient that has already been closed.
+            // The stream is closed before the client. Both stay referenced until a later OpenAsync
+            // replaces them.
             _networkStream?.Close();
             _tcpClient.Close();
             

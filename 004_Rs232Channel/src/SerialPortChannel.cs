@@ -133,10 +133,16 @@ public class SerialPortChannel : CommonChannelBase
                     cancellationToken
                 );
             }
-            catch (Exception)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // Any failure in buffer setup or Open, including cancellation here, becomes
-                // SendError with nothing logged. The outer catches see only failures from logging.
+                // Any failure in buffer setup or Open, other than cancellation, is logged and
+                // becomes SendError. Cancellation goes on to the outer catch.
+                await _logger.LogAsync(
+                    LogLevel.Error,
+                    $"Failed to open serial port channel {ChannelId} on {_serialPort.PortName}",
+                    ex,
+                    cancellationToken
+                );
                 return ChannelResult.SendError;
             }
 
@@ -226,8 +232,7 @@ public class SerialPortChannel : CommonChannelBase
     }
 
     /// <summary>
-    /// Returns data.Length whether the write succeeded, was cancelled or failed. The return value
-    /// does not show how many bytes reached the port.
+    /// Returns data.Length once the write has succeeded; a cancelled or failed write throws.
     /// </summary>
     public override async ValueTask<int> SendAsync(
         ReadOnlyMemory<byte> data,
@@ -267,7 +272,7 @@ public class SerialPortChannel : CommonChannelBase
                 $"Send operation cancelled for channel {ChannelId}",
                 cancellationToken: cancellationToken
             );
-            return data.Length;
+            throw;
         }
         catch (Exception ex)
         {
@@ -277,7 +282,7 @@ public class SerialPortChannel : CommonChannelBase
                 ex,
                 cancellationToken
             );
-            return data.Length;
+            throw;
         }
         finally
         {
@@ -384,8 +389,8 @@ public class SerialPortChannel : CommonChannelBase
     }
 
     /// <summary>
-    /// Waits at most 50 ms for the lock. If it is not free, the port is neither closed nor
-    /// disposed, _disposed stays false, and the lock is still disposed in the finally below.
+    /// Waits for the lock, so an operation in progress ends before the port is closed and disposed
+    /// and the lock is disposed in the finally below.
     /// </summary>
     public override async ValueTask DisposeAsync()
     {
@@ -396,8 +401,8 @@ public class SerialPortChannel : CommonChannelBase
 
         try
         {
-            // If we can acquire the lock within a short period, clean up properly
-            if (await _portLock.WaitAsync(TimeSpan.FromMilliseconds(50)))
+            // Once the operation holding the lock has released it, clean up properly
+            if (await _portLock.WaitAsync(Timeout.InfiniteTimeSpan))
             {
                 try
                 {

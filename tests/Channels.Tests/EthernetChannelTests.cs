@@ -124,6 +124,12 @@ public sealed class EthernetChannelTests : IDisposable
         Assert.False(_channel.IsConnected);
         Assert.False(await _channel.CheckConnectionAsync());
         Assert.Equal(ChannelResult.ERR_STATE_MAC, await _channel.CloseAsync());
+
+        // A closed channel connects again, with its settings.
+        peer = await OpenAsync();
+        Assert.True(ClientOf(_channel).NoDelay);
+        Assert.Equal(1, await _channel.SendAsync(new byte[] { 1 }));
+        Assert.Equal(1, await peer.ReadAsync(new byte[1]));
     }
 
     [Fact]

@@ -94,6 +94,12 @@ public sealed class SerialPortChannelTests : IAsyncLifetime
         var (id, tx) = Assert.Single(_interceptor.Tx);
         Assert.Equal(_channel.ChannelId, id);
         Assert.Equal(data, tx);
+
+        // A device that is gone fails the send instead of counting the bytes as sent.
+        _socat!.Kill();
+        _socat.WaitForExit();
+        await Assert.ThrowsAnyAsync<Exception>(async () => await _channel.SendAsync(data));
+        Assert.Contains(_logger.Entries, e => e.Level == LogLevel.Error);
     }
 
     [Fact]
@@ -131,7 +137,15 @@ public sealed class SerialPortChannelTests : IAsyncLifetime
     public async Task DisposeAsync_ClosesAnOpenPortOnce()
     {
         await _channel.OpenAsync();
-        await _channel.DisposeAsync();
+        // A send still in progress finishes before the port is closed.
+        var data = new byte[100_000];
+        var send = _channel.SendAsync(data).AsTask();
+        await Task.Delay(100);
+        var dispose = _channel.DisposeAsync().AsTask();
+        await Task.Delay(100);
+        Assert.Equal(data, await ReadFromDeviceAsync(data.Length));
+        Assert.Equal(data.Length, await send);
+        await dispose;
         Assert.False(_channel.IsConnected);
 
         var entries = _logger.Entries.Count;

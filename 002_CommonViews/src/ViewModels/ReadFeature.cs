@@ -36,9 +36,10 @@ namespace CommonViews.ViewModels
         {
             base.SetServices(notification, progress, footer);
             // Mirrors the command's busy state into the progress service, tagging it with this
-            // instance so cancel requests can be matched back.
+            // instance so cancel requests can be matched back. A null progress service, which the
+            // base class allows, is skipped.
             this.WhenAnyObservable(x => x.ReadCommand.IsExecuting)
-               .Subscribe(x => progress.InProgress = new Tuple<bool, object>(x, this));
+               .Subscribe(x => { if (progress != null) progress.InProgress = new Tuple<bool, object>(x, this); });
         }
     }
 }

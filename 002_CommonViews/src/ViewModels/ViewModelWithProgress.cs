@@ -47,7 +47,7 @@ namespace CommonViews.ViewModels
         {
             if (_notificationService != null)
             {
-                if (ex is TaskCanceledException)
+                if (ex is OperationCanceledException)
                 {
                     _notificationService.ShowInfoNotification("Информация", "Операция отменена");
                 }
@@ -56,7 +56,7 @@ namespace CommonViews.ViewModels
                     _notificationService.ShowErrorNotification("Ошибка", ex.Message);
                 }
             }
-            if (!(ex is TaskCanceledException))
+            if (!(ex is OperationCanceledException))
             {
                 // If logging itself throws, the user still gets an error notification instead of a
                 // second exception.
