@@ -15,7 +15,6 @@ public class SerialPortChannel : CommonChannelBase
     /// </summary>
     private SerialPort _serialPort;
     private SerialPortSettings _connectionSettings; // Store settings directly
-    private bool _semaphoreDisposed = false;
 
     /// <summary>
     /// Any reference to a port that is not open, including after disposal, reads as not connected
