@@ -22,7 +22,7 @@ public class SerialPortChannel : CommonChannelBase
     /// </summary>
     public override bool IsConnected => _serialPort?.IsOpen ?? false;
 
-    private readonly System.Threading.SemaphoreSlim _portLock = new(1, 1);
+    private readonly SemaphoreSlim _portLock = new(1, 1);
 
     public SerialPortChannel(IChannelLogger logger, IDataInterceptor? dataInterceptor = null)
         : base(logger, dataInterceptor)
@@ -68,7 +68,7 @@ public class SerialPortChannel : CommonChannelBase
         bool dtrEnable = false
     )
     {
-        var settings = new SerialPortSettings
+        Initialize(new SerialPortSettings
         {
             PortName = portName,
             BaudRate = baudRate,
@@ -78,9 +78,7 @@ public class SerialPortChannel : CommonChannelBase
             Handshake = handshake,
             RtsEnable = rtsEnable,
             DtrEnable = dtrEnable
-        };
-
-        Initialize(settings);
+        });
     }
 
     public override async ValueTask<ChannelResult> OpenAsync(
